@@ -1,0 +1,1034 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Text;
+using System.Windows.Forms;
+using System.Threading;
+using System.Timers;
+
+namespace Test
+{
+    public partial class Form1 : Form
+    {
+        //-------------------------------------------------- Параметры ---------------------------------------------
+        private void btnLoadSelfDiag_Click(object sender, EventArgs e)
+        {
+            byte p = 0;
+            if (chkbxSelfDiagnostic.Checked)
+                p = 1;
+            byte[] arr = new byte[] { 0x2E, 0x01, 0x07, p };
+            byte[] res = sendMsg(arr);
+            if (res != null)
+            {
+                if (res[0] == 0x6E)
+                {
+                }
+            }
+        }
+
+        private void btnLoadLINMaster_Click(object sender, EventArgs e)
+        {
+            byte p = 0;
+            if (chkbxLINmaster.Checked)
+                p = 1;
+            byte[] arr = new byte[] { 0x2E, 0x01, 0x06, p };
+            byte[] res = sendMsg(arr);
+            if (res != null)
+            {
+                if (res[0] == 0x6E)
+                {
+                }
+            }
+        }
+
+        private void btnLoadAllParams_Click(object sender, EventArgs e)
+        {
+            btnLoadSpeeds_Click(sender, e);
+            btnLoadWakeUpSrc_Click(sender, e);
+            btnLoadLEDbrght_Click(sender, e);
+            btnLoadSleepTime_Click(sender, e);
+            btnLoadSelfDiag_Click(sender, e);
+            btnLoadLINMaster_Click(sender, e);
+        }
+        //-------------------------------------------------- Параметры ---------------------------------------------
+        private void btnInfoClear_Click(object sender, EventArgs e)
+        {
+            lbxInfo.Items.Clear();
+        }
+
+        private void btnReadParams_Click(object sender, EventArgs e)
+        {
+            String msg;
+
+            byte[] arr = readingDataFromCGW(257);
+
+            if (arr == null)
+                return;
+
+            for (int i = 0; i < 500; i++)
+            {
+                msg = i.ToString();
+                for (int j = 0; j < 6; j++)
+                    msg += string.Format(" {0:X2}", arr[j + i * 6]);
+                printMsgs.Add(msg);
+            }
+
+            msg = "md5 = ";
+
+            for (int i = 0; i < 16; i++)
+                msg += string.Format("{0:X2}", arr[i + 2994 + 6]);
+
+            printMsgs.Add(msg);
+        }
+
+        private void btnParamsRead_Click(object sender, EventArgs e)
+        {
+            byte[] arr = readingDataFromCGW(256);
+
+            if (arr == null)
+                return;
+
+            printMsgs.Add(string.Format("Speeds {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", arr[0], arr[1], arr[2], arr[3], arr[4], arr[5]));
+
+            arr = readingDataFromCGW(259);
+            if (arr == null)
+                return;
+            printMsgs.Add(string.Format("Wake Up src {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", arr[0], arr[1], arr[2], arr[3], arr[4], arr[5]));
+
+
+            byte[] arr1 = new byte[] { 0x22, 0x01, 0x04 };//sleep_time
+            byte[] res1 = sendMsg(arr1);
+            byte[] arr2 = new byte[] { 0x22, 0x01, 0x05 };//fled time
+            byte[] res2 = sendMsg(arr2);
+            byte[] arr3 = new byte[] { 0x22, 0x01, 0x06 };//lin master
+            byte[] res3 = sendMsg(arr3);
+            byte[] arr4 = new byte[] { 0x22, 0x01, 0x07 };//self-diag
+            byte[] res4 = sendMsg(arr4);
+
+            if (res1 == null || res2 == null || res3 == null || res4 == null)
+                return;
+
+            printMsgs.Add(string.Format("Time idle {0:X2} Fled {1:X2} LIN_master {2:X2} Self-Diag {3:X2}", res1[3], res2[3], res3[3], res4[3]));
+        }
+
+        private void btnBurn_Click(object sender, EventArgs e)
+        {
+            btnBurn.Enabled = false;
+            btnTableLoad.Enabled = false;
+
+            firmwareUpdateProgress.Minimum = 0;
+            firmwareUpdateProgress.Value = 0;
+            firmwareUpdateProgress.Visible = true;
+            firmwareUpdateProgress.Maximum = (int)(Firmware.length / 4096 + 1) * 4096;
+
+            ThreadStart ts = new ThreadStart(CGW_burn);
+            m_burnThread = new Thread(ts);
+            m_burnThread.Start();
+        }
+
+        private void btnEraseFlash_Click(object sender, EventArgs e)
+        {
+            byte[] arr1 = new byte[] { 0x22, 0x11, 0x06 };
+            if (sendMsg(arr1) == null)
+                return;
+
+            printMsgs.Add("Erase completed!");
+        }
+
+        private void btnStopReadJournal_Click(object sender, EventArgs e)
+        {
+            stopReadBB = true;
+        }
+
+        private void btnECUwrite_0_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x88 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxVMECUSNDID.Text.Length];
+            charValues = txtbxVMECUSNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61832);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_0_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxVMECUSNDID.Text = "";
+        }
+
+        private void btnECURead_0_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxVMECUSNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61832));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_1_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x89 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxVMECUSVNDID.Text.Length];
+            charValues = txtbxVMECUSVNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61833);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_1_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxVMECUSVNDID.Text = "";
+        }
+
+        private void btnECURead_1_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxVMECUSVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61833));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_2_Click(object sender, EventArgs e)
+        { 
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x90 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxVINDID.Text.Length];
+            charValues = txtbxVINDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61840);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_2_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxVINDID.Text = "";
+        }
+
+        private void btnECURead_2_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxVINDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61840));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_3_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x96 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxEROTANDID.Text.Length];
+            charValues = txtbxEROTANDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61846);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_3_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxEROTANDID.Text = "";
+        }
+
+        private void btnECURead_3_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxEROTANDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61846));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_4_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x97 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxSNOETDID.Text.Length];
+            charValues = txtbxSNOETDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61847);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_4_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxSNOETDID.Text = "";
+        }
+
+        private void btnECURead_4_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxSNOETDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61847));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_5_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x98 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxRSCOTSNDID.Text.Length];
+            charValues = txtbxRSCOTSNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61848);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_5_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxRSCOTSNDID.Text = "";
+        }
+
+        private void btnECURead_5_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxRSCOTSNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61848));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_6_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x99 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxPDDID.Text.Length];
+            charValues = txtbxPDDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61849);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_6_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxPDDID.Text = "";
+        }
+
+        private void btnECURead_6_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxPDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61849));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_7_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x9d };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxEIDDID.Text.Length];
+            charValues = txtbxEIDDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61853);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_7_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxEIDDID.Text = "";
+        }
+
+        private void btnECURead_7_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxEIDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61853));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_8_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0xa0 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxVMECUSCNDID.Text.Length];
+            charValues = txtbxVMECUSCNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61856);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_8_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxVMECUSCNDID.Text ="";
+        }
+
+        private void btnECURead_8_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxVMECUSCNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61856));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_9_Click(object sender, EventArgs e)
+        {
+
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0xa1 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxVMECUSCVNDID.Text.Length];
+            charValues = txtbxVMECUSCVNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61857);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+        private void btnECURead_9_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxVMECUSCVNDID.Text = "";
+        }
+
+        private void btnECURead_9_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxVMECUSCVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61857));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_10_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x8a };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxSSIDDID.Text.Length];
+            charValues = txtbxSSIDDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61834);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_10_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxSSIDDID.Text = "";
+        }
+
+        private void btnECURead_10_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxSSIDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61834));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_11_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x8b };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxECUMDDID.Text.Length];
+            charValues = txtbxECUMDDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61835);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_11_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxECUMDDID.Text = "";
+        }
+
+        private void btnECURead_11_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxECUMDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61835));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_12_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x8c };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxECUSNDID.Text.Length];
+            charValues = txtbxECUSNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61836);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_12_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxECUSNDID.Text = "";
+        }
+
+        private void btnECURead_12_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxECUSNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61836));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_13_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x91 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxVMECUHNDID.Text.Length];
+            charValues = txtbxVMECUHNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61841);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_13_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxVMECUHNDID.Text = "";
+        }
+
+        private void btnECURead_13_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxVMECUHNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61841));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_14_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x92 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxSSECUHWNDID.Text.Length];
+            charValues = txtbxSSECUHWNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61842);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+            
+        }
+
+        private void btnECURead_14_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxSSECUHWNDID.Text = "";
+        }
+
+        private void btnECURead_14_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxSSECUHWNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61842));
+            }
+            catch { }
+            }
+
+        private void btnECUwrite_15_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x93 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxSSECUHWVNDID.Text.Length];
+            charValues = txtbxSSECUHWVNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61843);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_15_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxSSECUHWVNDID.Text = "";
+        }
+
+        private void btnECURead_15_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxSSECUHWVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61843));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_16_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x94 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxSSECUSWNDID.Text.Length];
+            charValues = txtbxSSECUSWNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61844);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_16_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxSSECUSWNDID.Text = "";
+        }
+
+        private void btnECURead_16_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxSSECUSWNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61844));
+            }
+            catch { }
+        }
+
+        private void btnECUwrite_17_Click(object sender, EventArgs e)
+        {
+            byte[] vec = new byte[3] { 0x2e, 0xf1, 0x95 };
+            List<byte> buff = new List<byte>();
+            char[] charValues = new char[txtbxSSECUSWVNDID.Text.Length];
+            charValues = txtbxSSECUSWVNDID.Text.ToCharArray();
+            foreach (char item in charValues)
+            {
+                buff.Add(Convert.ToByte(item));
+            }
+            if (buff.Count < 5)
+            {
+                List<byte> buf = new List<byte>();
+                buf.AddRange(vec);
+                buf.AddRange(buff);
+                if (sendMsg(buf.ToArray()) != null)
+                    SuccessOperation = true;
+            }
+            else
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61845);
+
+            if (SuccessOperation)
+            {
+                if (onlyOneParam == true)
+                    MessageBox.Show("Operation done!");
+            }
+        }
+
+        private void btnECURead_17_MouseDown(object sender, MouseEventArgs e)
+        {
+            txtbxSSECUSWVNDID.Text = "";
+        }
+
+        private void btnECURead_17_MouseUp(object sender, MouseEventArgs e)
+        {
+            try
+            {
+                txtbxSSECUSWVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61845));
+            }
+            catch { }
+        }
+
+        private void btnEraseECUParams_Click(object sender, EventArgs e)
+        {
+            byte[] arr1 = new byte[3] { 0x31, 0x04, 0x00 };
+            if (sendMsg(arr1) == null)
+                return;
+
+            printMsgs.Add("Erase completed!");
+        }
+
+        private void btnWriteAllECUParams_Click(object sender, EventArgs e)
+        {
+            onlyOneParam = false;
+
+            SuccessOperation = true;
+            if (SuccessOperation)
+                btnECUwrite_0_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_1_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_2_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_3_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_4_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_5_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_6_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_7_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_8_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_9_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+            Thread.Sleep(200);
+
+            if (SuccessOperation)
+                btnECUwrite_11_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+
+            
+
+            Thread.Sleep(200);
+            if (SuccessOperation)
+                btnECUwrite_12_Click(sender, e);
+            else
+            {
+                onlyOneParam = true;
+                return;
+            }
+
+            Thread.Sleep(200);
+            if (SuccessOperation)
+                MessageBox.Show("Все параметры переданы", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            onlyOneParam = true;
+        }
+
+        private void btnClearBBMsgs_Click(object sender, EventArgs e)
+        {
+           listBlackBox.Items.Clear();
+        }
+    }
+}
