@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using System.Threading;
@@ -10,6 +13,11 @@ namespace Test
 {
     public partial class Form1 : Form
     {
+        public Form1()
+        {
+            InitializeComponent();
+        }
+
         //-------------------------------------------------- Параметры ---------------------------------------------
         private void btnLoadSelfDiag_Click(object sender, EventArgs e)
         {
@@ -41,6 +49,36 @@ namespace Test
             }
         }
 
+        private void btnLoadSpeeds_Click(object sender, EventArgs e)
+        {
+            List<byte> list = new List<byte>();
+            list.Add((byte)cbbSpeedCAN1.SelectedIndex);
+            list.Add((byte)cbbSpeedCAN2.SelectedIndex);
+            list.Add((byte)cbbSpeedCAN3.SelectedIndex);
+            list.Add((byte)cbbSpeedCAN4.SelectedIndex);
+            list.Add((byte)cbbSpeedCAN5.SelectedIndex);
+            list.Add((byte)cbbSpeedCAN6.SelectedIndex);
+            SendLess4kBToCan(list, 0x2E, 256);
+        }
+
+        private void btnLoadWakeUpSrc_Click(object sender, EventArgs e)
+        {
+            List<byte> list = new List<byte>(HexStringConverter.ToByteArray(txtBxWakeUpSource.Text, 0));
+            SendLess4kBToCan(list, 0x2E, 259);
+        }
+
+        private void btnLoadSleepTime_Click(object sender, EventArgs e)
+        {
+            byte[] arr = new byte[] { 0x2E, 0x01, 0x04, Convert.ToByte(txtBxSleepTimeout.Text, 10) };
+            sendMsg(arr);
+        }
+
+        private void btnLoadLEDbrght_Click(object sender, EventArgs e)
+        {
+            byte[] arr = new byte[] { 0x2E, 0x01, 0x05, Convert.ToByte(txtBxLEDKoef.Text, 10) };
+            sendMsg(arr);
+        }
+
         private void btnLoadAllParams_Click(object sender, EventArgs e)
         {
             btnLoadSpeeds_Click(sender, e);
@@ -54,6 +92,27 @@ namespace Test
         private void btnInfoClear_Click(object sender, EventArgs e)
         {
             lbxInfo.Items.Clear();
+        }
+
+        private void tmrDisplay_Tick(object sender, EventArgs e)
+        {
+            String msg;
+            if (printMsgs.Count > 0)
+            {
+                lbxInfo.BeginUpdate();
+                while (printMsgs.TryTake(out msg))
+                    lbxInfo.Items.Add(msg);
+                lbxInfo.EndUpdate();
+                lbxInfo.SelectedIndex = lbxInfo.Items.Count - 1;
+            }
+
+            firmwareUpdateProgress.Value = (int)Math.Min(Firmware.progress, (uint)firmwareUpdateProgress.Maximum);
+            if (!btnBurn.Enabled && (Firmware.length > 0) && ((m_burnThread == null) || !m_burnThread.IsAlive))
+            {
+                btnBurn.Enabled = true;
+                btnTableLoad.Enabled = true;
+                firmwareUpdateProgress.Visible = false;
+            }
         }
 
         private void btnReadParams_Click(object sender, EventArgs e)
@@ -120,10 +179,60 @@ namespace Test
             firmwareUpdateProgress.Value = 0;
             firmwareUpdateProgress.Visible = true;
             firmwareUpdateProgress.Maximum = (int)(Firmware.length / 4096 + 1) * 4096;
+            Firmware.progress = 0;
 
             ThreadStart ts = new ThreadStart(CGW_burn);
             m_burnThread = new Thread(ts);
             m_burnThread.Start();
+        }
+
+        private void OpenFile_Click(object sender, EventArgs e)
+        {
+            OpenFileDialog dlg = new OpenFileDialog();
+            dlg.Filter = "Intel HEX (*.hex)|*.hex|All files (*.*)|*.*";
+            if (dlg.ShowDialog() != DialogResult.OK)
+                return;
+
+            Dictionary<UInt32, byte> image = new Dictionary<UInt32, byte>();
+            UInt32 upperAddress = 0;
+            foreach (String line in File.ReadAllLines(dlg.FileName))
+            {
+                if (!line.StartsWith(":"))
+                    continue;
+                byte[] rec = HexStringConverter.ToByteArray(line, 1); // length, address, type, data, checksum
+                if (rec[3] == 0x04)
+                    upperAddress = (UInt32)(rec[4] << 24 | rec[5] << 16);
+                if (rec[3] == 0x00)
+                    for (int i = 0; i < rec[0]; i++)
+                        image[upperAddress + (UInt32)(rec[1] << 8 | rec[2]) + (UInt32)i] = rec[4 + i];
+                if (rec[3] == 0x01)
+                    break;
+            }
+
+            Firmware.firmwareStartAddress = image.Keys.Where(a => a < 0x10000000).Min();
+            clearFirmwareBOT = FirmwareImage(image, Firmware.firmwareStartAddress, 0x10000000);
+            clearFirmwareTOP = FirmwareImage(image, Firmware.firmwareStartAddress | 0x10000000, UInt32.MaxValue);
+            Firmware.BOTmd5 = MD5.Create().ComputeHash(clearFirmwareBOT.ToArray());
+            Firmware.TOPmd5 = MD5.Create().ComputeHash(clearFirmwareTOP.ToArray());
+            Firmware.length = (UInt32)(clearFirmwareBOT.Count + clearFirmwareTOP.Count);
+            laFrmwrLength.Text = Firmware.length.ToString();
+            btnBurn.Enabled = true;
+        }
+
+        // байты прошивки от start до последнего адреса ниже end, пропуски - 0xFF
+        private List<byte> FirmwareImage(Dictionary<UInt32, byte> image, UInt32 start, UInt32 end)
+        {
+            List<byte> firmware = new List<byte>();
+            UInt32[] addresses = image.Keys.Where(a => a >= start && a < end).ToArray();
+            if (addresses.Length > 0)
+                for (UInt32 a = start; a <= addresses.Max(); a++)
+                    firmware.Add(image.ContainsKey(a) ? image[a] : (byte)0xFF);
+            return firmware;
+        }
+
+        private void bTest_Click(object sender, EventArgs e)
+        {
+            sendmsg = true;
         }
 
         private void btnEraseFlash_Click(object sender, EventArgs e)
@@ -133,6 +242,13 @@ namespace Test
                 return;
 
             printMsgs.Add("Erase completed!");
+        }
+
+        private void btnReadJournal_Click(object sender, EventArgs e)
+        {
+            ThreadStart ts = new ThreadStart(JournalReading);
+            m_BlackBoxReadThread = new Thread(ts);
+            m_BlackBoxReadThread.Start();
         }
 
         private void btnStopReadJournal_Click(object sender, EventArgs e)

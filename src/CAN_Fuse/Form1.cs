@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading; 
@@ -20,6 +21,16 @@ namespace Test
 
         private firmware Firmware;
         private String sTimeToFileName;
+        private BlockingCollection<String> printMsgs = new BlockingCollection<String>();
+        private bool SuccessOperation;
+        private bool onlyOneParam = true;
+        private volatile bool sendmsg;
+        private volatile bool stopReadBB;
+        private List<byte> clearFirmwareBOT = new List<byte>();
+        private List<byte> clearFirmwareTOP = new List<byte>();
+        private List<List<byte>> JournalRecord = new List<List<byte>>();
+        private List<_list> topSpisok = new List<_list>();
+        private List<_list> botSpisok = new List<_list>();
 
         private Label label11;
         private Label label9;
@@ -577,6 +588,176 @@ namespace Test
 
             }
             return null;
+        }
+
+        private void btnInit_Click(object sender, EventArgs e)
+        {
+            m_BaudRate = Convert.ToInt32(cbbBaudrates.Text);
+            int res = initialize_lib_tsmaster("CAN_Fuse");
+            if (res == 0)
+                res = tsapp_configure_baudrate_can(APP_CHANNEL.CHN1, m_BaudRate, false, true);
+            if (res == 0)
+                res = tsapp_connect();
+
+            if (res == 0)
+                printMsgs.Add(String.Format("Connected, {0} kbit/s", m_BaudRate));
+            else
+                printMsgs.Add(String.Format("Connection error {0}", res));
+        }
+
+        private void btnRelease_Click(object sender, EventArgs e)
+        {
+            tsapp_disconnect();
+            finalize_lib_tsmaster();
+            printMsgs.Add("Disconnected");
+        }
+
+        public byte[] sendMsg(byte[] request)
+        {
+            UInt16 iTimeout = 0;
+            TLIBCAN[] CanBuffer = new TLIBCAN[100];
+            int hasRx;
+            byte[] bytesPad = new byte[8];
+            TLIBCAN TxMessage = new TLIBCAN(APP_CHANNEL.CHN1, Sender_ID, true, true, false, 8, bytesPad);
+
+            hasRx = tsfifo_receive_can_message_list(ref CanBuffer, 100, APP_CHANNEL.CHN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
+
+            TxMessage.FData[0] = (byte)request.Length; // SingleFrame
+            for (int i = 0; i < request.Length; i++)
+                TxMessage.FData[i + 1] = request[i];
+
+            printMsgs.Add(String.Format("Tx {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}",
+                          TxMessage.FData[0], TxMessage.FData[1], TxMessage.FData[2], TxMessage.FData[3],
+                          TxMessage.FData[4], TxMessage.FData[5], TxMessage.FData[6], TxMessage.FData[7]));
+
+            if (0 != tsapp_transmit_can_async(ref TxMessage))
+            {
+                return null;
+            }
+
+            while (iTimeout < 100)
+            {
+                hasRx = tsfifo_receive_can_message_list(ref CanBuffer, 100, APP_CHANNEL.CHN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
+                if (hasRx > 0)
+                {
+                    for (int i = 0; i < hasRx; i++)
+                    {
+                        if ((CanBuffer[i].FIdentifier == Receive_ID) && (CanBuffer[i].FData[0] < 0x08))
+                        {
+                            printMsgs.Add(String.Format("   Rx {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}",
+                          CanBuffer[i].FData[0], CanBuffer[i].FData[1], CanBuffer[i].FData[2], CanBuffer[i].FData[3],
+                          CanBuffer[i].FData[4], CanBuffer[i].FData[5], CanBuffer[i].FData[6], CanBuffer[i].FData[7]));
+
+                            if (CanBuffer[i].FData[1] == 0x7F)  // ERROR
+                            {
+                                NRC(CanBuffer[i].FData[3]);
+                                return null;
+                            }
+                            byte[] answer = new byte[CanBuffer[i].FData[0]];
+                            Array.Copy(CanBuffer[i].FData, 1, answer, 0, answer.Length);
+                            return answer;
+                        }
+                    }
+                }
+                else
+                {
+                    Thread.Sleep(5);
+                    iTimeout++;
+                }
+            }
+            MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return null;
+        }
+
+        public bool flowAffirmative()
+        {
+            UInt16 iTimeout = 0;
+            TLIBCAN[] CanBuffer = new TLIBCAN[100];
+            int hasRx;
+
+            while (iTimeout < 100)
+            {
+                hasRx = tsfifo_receive_can_message_list(ref CanBuffer, 100, APP_CHANNEL.CHN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
+                if (hasRx > 0)
+                {
+                    for (int i = 0; i < hasRx; i++)
+                    {
+                        if ((Receive_ID == CanBuffer[i].FIdentifier) && (CanBuffer[i].FData[0] == 0x30))
+                        {
+                            printMsgs.Add(String.Format("   Rx {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}",
+                          CanBuffer[i].FData[0], CanBuffer[i].FData[1], CanBuffer[i].FData[2], CanBuffer[i].FData[3],
+                          CanBuffer[i].FData[4], CanBuffer[i].FData[5], CanBuffer[i].FData[6], CanBuffer[i].FData[7]));
+                            return true;
+                        }
+
+                        if ((CanBuffer[i].FIdentifier == Receive_ID) && (CanBuffer[i].FData[1] == 0x7F))
+                        {
+                            NRC(CanBuffer[i].FData[3]);
+                            return false;
+                        }
+                    }
+                }
+                else
+                {
+                    Thread.Sleep(5);
+                    iTimeout++;
+                }
+            }
+            MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return false;
+        }
+
+        public void NRC(byte code)
+        {
+            String msg = String.Format("NRC 0x{0:X2}", code);
+            switch (code)
+            {
+                case 0x10:
+                    msg += " generalReject";
+                    break;
+                case 0x11:
+                    msg += " serviceNotSupported";
+                    break;
+                case 0x12:
+                    msg += " subFunctionNotSupported";
+                    break;
+                case 0x13:
+                    msg += " incorrectMessageLengthOrInvalidFormat";
+                    break;
+                case 0x14:
+                    msg += " responseTooLong";
+                    break;
+                case 0x22:
+                    msg += " conditionsNotCorrect";
+                    break;
+                case 0x24:
+                    msg += " requestSequenceError";
+                    break;
+                case 0x31:
+                    msg += " requestOutOfRange";
+                    break;
+                case 0x33:
+                    msg += " securityAccessDenied";
+                    break;
+                case 0x70:
+                    msg += " uploadDownloadNotAccepted";
+                    break;
+                case 0x71:
+                    msg += " transferDataSuspended";
+                    break;
+                case 0x72:
+                    msg += " generalProgrammingFailure";
+                    break;
+                case 0x73:
+                    msg += " wrongBlockSequenceCounter";
+                    break;
+                case 0x78:
+                    msg += " requestCorrectlyReceived-ResponsePending";
+                    break;
+                default:
+                    break;
+            }
+            MessageBox.Show(msg, "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

@@ -571,6 +571,7 @@ namespace Test
 
             UInt32 DataLength = 0;
 
+            stopReadBB = false;
             listBlackBox.Items.Clear();
             JournalRecord.Clear();
             #region запрос топ/бот списка
@@ -593,6 +594,8 @@ namespace Test
             {
                 if (byteBuffer.Count >= 8192)
                     break;
+                if (stopReadBB)
+                    return;
                 rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
                 // проверка наличия сообщений в очереди
                 if (rxLen > 0)
@@ -714,6 +717,8 @@ namespace Test
                             break;
                     }
                 }
+                if (stopReadBB)
+                    return;
                 rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
                 // проверка наличия сообщений в очереди
                 if (rxLen > 0)
@@ -873,6 +878,44 @@ namespace Test
                 listBlackBox.Items.Add("Нет замороженных событий");
             }
             #endregion анализ и вывод
+        }
+
+        private List<List<byte>> JournalRecordsSorting(List<byte> buffer, int count, byte subFunc)
+        {
+            List<List<byte>> records = new List<List<byte>>();
+            List<byte> half = buffer.GetRange(0, count);
+            buffer.RemoveRange(0, count);
+
+            int partLength = 2040; // записи приходят частями: 2040 байт (subFunc 0), 1000 (1), 2048 (2)
+            if (subFunc == 1)
+                partLength = 1000;
+            if (subFunc == 2)
+                partLength = 2048;
+
+            for (int part = 0; part < count; part += partLength)
+            {
+                for (int i = part; (i + 24 <= part + partLength) && (i + 24 <= count); i += 24) // хвост части - заполнитель
+                {
+                    List<byte> record = half.GetRange(i, 24);
+                    if (record.Exists(b => b != 0xFF)) // пустая запись
+                        records.Add(record);
+                }
+            }
+            return records;
+        }
+
+        private quaderenTime JournalTimeAnalyze(List<byte> record)
+        {
+            quaderenTime time;
+            time.sec = (byte)(record[8] / 4); // 0.25 s/bit
+            time.min = record[9];
+            time.hour = record[10];
+            time.month = record[11];
+            time.day = (byte)(record[12] / 4); // 0.25 day/bit
+            time.year = record[13]; // + 1985
+            time.min_offset = record[14];
+            time.hour_offset = record[15];
+            return time;
         }
         #endregion Новый журнал 23-05-2023
         #endregion Журнал

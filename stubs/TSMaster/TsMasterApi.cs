@@ -1,0 +1,106 @@
+// Stand-in for TOSUN's TSMaster .NET API (namespace TSMaster), which no registry serves, and for the USB CAN
+// adapter behind it: only the members that CAN_Fuse calls. Transmitted frames go to the gateway stand-in
+// (Gateway.cs), whose answers wait in the receive FIFO. Thread-safe: the form, the burn and the journal
+// threads call it at once.
+using System;
+using System.Collections.Generic;
+
+namespace TSMaster
+{
+    public enum APP_CHANNEL { CHN1 = 0, APP_CAN1 = 0 }
+
+    public enum READ_TX_RX_DEF { ONLY_RX_MESSAGES = 0 }
+
+    public struct TLIBCAN
+    {
+        public int FIdentifier;
+        public byte[] FData;
+
+        public TLIBCAN(APP_CHANNEL channel, int id, bool isTx, bool isExtended, bool isRemote, byte dlc, byte[] data)
+        {
+            FIdentifier = id;
+            FData = new byte[8];
+            Array.Copy(data, FData, Math.Min(data.Length, 8));
+        }
+    }
+
+    public static class TsMasterApi
+    {
+        public const int IDX_ERR_LIB_NOT_INITIALIZED = 14;
+        public const int IDX_ERR_NOT_CONNECTED = 28;
+
+        private static readonly object sync = new object();
+        private static readonly Queue<TLIBCAN> rxFifo = new Queue<TLIBCAN>();
+        private static bool initialized;
+        private static bool connected;
+
+        public static int initialize_lib_tsmaster(string appName)
+        {
+            lock (sync)
+            {
+                initialized = true;
+                Gateway.LoadState(Environment.GetEnvironmentVariable("CGW_STATE"));
+                return 0;
+            }
+        }
+
+        public static int tsapp_configure_baudrate_can(APP_CHANNEL channel, float kbps, bool listenOnly, bool terminationResistor)
+        {
+            lock (sync)
+                return initialized ? 0 : IDX_ERR_LIB_NOT_INITIALIZED;
+        }
+
+        public static int tsapp_connect()
+        {
+            lock (sync)
+            {
+                if (!initialized)
+                    return IDX_ERR_LIB_NOT_INITIALIZED;
+                connected = true;
+                return 0;
+            }
+        }
+
+        public static int tsapp_disconnect()
+        {
+            lock (sync)
+            {
+                connected = false;
+                rxFifo.Clear();
+                return 0;
+            }
+        }
+
+        public static int finalize_lib_tsmaster()
+        {
+            lock (sync)
+            {
+                initialized = false;
+                return tsapp_disconnect();
+            }
+        }
+
+        public static int tsapp_transmit_can_async(ref TLIBCAN msg)
+        {
+            lock (sync)
+            {
+                if (!connected)
+                    return IDX_ERR_NOT_CONNECTED;
+                foreach (byte[] frame in Gateway.Receive(msg.FIdentifier, msg.FData))
+                    rxFifo.Enqueue(new TLIBCAN(APP_CHANNEL.CHN1, Gateway.ResponseId, false, true, false, 8, frame));
+                return 0;
+            }
+        }
+
+        public static int tsfifo_receive_can_message_list(ref TLIBCAN[] buffer, int size, APP_CHANNEL channel, READ_TX_RX_DEF mode)
+        {
+            lock (sync)
+            {
+                int count = 0;
+                while (count < size && rxFifo.Count > 0)
+                    buffer[count++] = rxFifo.Dequeue();
+                return count;
+            }
+        }
+    }
+}
