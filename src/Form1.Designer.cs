@@ -477,12 +477,12 @@ namespace Test
             this.cbbSpeedCAN1.Location = new System.Drawing.Point(55, 42);
             this.cbbSpeedCAN1.Name = "cbbSpeedCAN1";
             this.cbbSpeedCAN1.Size = new System.Drawing.Size(80, 21);
-            this.cbbSpeedCAN1.Text = "500";
             this.cbbSpeedCAN1.Items.AddRange(new object[] {
             "125",
             "250",
             "500",
             "1000"});
+            this.cbbSpeedCAN1.SelectedIndex = 2;
             this.label50.Location = new System.Drawing.Point(155, 45);
             this.label50.Name = "label50";
             this.label50.Size = new System.Drawing.Size(40, 13);
@@ -490,12 +490,12 @@ namespace Test
             this.cbbSpeedCAN2.Location = new System.Drawing.Point(200, 42);
             this.cbbSpeedCAN2.Name = "cbbSpeedCAN2";
             this.cbbSpeedCAN2.Size = new System.Drawing.Size(80, 21);
-            this.cbbSpeedCAN2.Text = "500";
             this.cbbSpeedCAN2.Items.AddRange(new object[] {
             "125",
             "250",
             "500",
             "1000"});
+            this.cbbSpeedCAN2.SelectedIndex = 2;
             this.label51.Location = new System.Drawing.Point(10, 72);
             this.label51.Name = "label51";
             this.label51.Size = new System.Drawing.Size(40, 13);
@@ -503,12 +503,12 @@ namespace Test
             this.cbbSpeedCAN3.Location = new System.Drawing.Point(55, 69);
             this.cbbSpeedCAN3.Name = "cbbSpeedCAN3";
             this.cbbSpeedCAN3.Size = new System.Drawing.Size(80, 21);
-            this.cbbSpeedCAN3.Text = "500";
             this.cbbSpeedCAN3.Items.AddRange(new object[] {
             "125",
             "250",
             "500",
             "1000"});
+            this.cbbSpeedCAN3.SelectedIndex = 2;
             this.label52.Location = new System.Drawing.Point(155, 72);
             this.label52.Name = "label52";
             this.label52.Size = new System.Drawing.Size(40, 13);
@@ -516,12 +516,12 @@ namespace Test
             this.cbbSpeedCAN4.Location = new System.Drawing.Point(200, 69);
             this.cbbSpeedCAN4.Name = "cbbSpeedCAN4";
             this.cbbSpeedCAN4.Size = new System.Drawing.Size(80, 21);
-            this.cbbSpeedCAN4.Text = "500";
             this.cbbSpeedCAN4.Items.AddRange(new object[] {
             "125",
             "250",
             "500",
             "1000"});
+            this.cbbSpeedCAN4.SelectedIndex = 2;
             this.label53.Location = new System.Drawing.Point(10, 99);
             this.label53.Name = "label53";
             this.label53.Size = new System.Drawing.Size(40, 13);
@@ -529,12 +529,12 @@ namespace Test
             this.cbbSpeedCAN5.Location = new System.Drawing.Point(55, 96);
             this.cbbSpeedCAN5.Name = "cbbSpeedCAN5";
             this.cbbSpeedCAN5.Size = new System.Drawing.Size(80, 21);
-            this.cbbSpeedCAN5.Text = "500";
             this.cbbSpeedCAN5.Items.AddRange(new object[] {
             "125",
             "250",
             "500",
             "1000"});
+            this.cbbSpeedCAN5.SelectedIndex = 2;
             this.label54.Location = new System.Drawing.Point(155, 99);
             this.label54.Name = "label54";
             this.label54.Size = new System.Drawing.Size(40, 13);
@@ -542,12 +542,12 @@ namespace Test
             this.cbbSpeedCAN6.Location = new System.Drawing.Point(200, 96);
             this.cbbSpeedCAN6.Name = "cbbSpeedCAN6";
             this.cbbSpeedCAN6.Size = new System.Drawing.Size(80, 21);
-            this.cbbSpeedCAN6.Text = "500";
             this.cbbSpeedCAN6.Items.AddRange(new object[] {
             "125",
             "250",
             "500",
             "1000"});
+            this.cbbSpeedCAN6.SelectedIndex = 2;
             this.btnLoadSpeeds.Location = new System.Drawing.Point(10, 125);
             this.btnLoadSpeeds.Name = "btnLoadSpeeds";
             this.btnLoadSpeeds.Size = new System.Drawing.Size(280, 23);

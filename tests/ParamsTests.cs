@@ -8,12 +8,12 @@ public class ParamsTests
     [Fact]
     public void LoadAllThenReadParamsShowsWhatWasEntered()
     {
-        string[] speeds = { "250", "500", "500", "1000", "125", "500" };
         using (FormDriver ui = new FormDriver())
         {
             ui.Click("btnInit");
-            for (int k = 0; k < 6; k++)
-                ui.Get<ComboBox>("cbbSpeedCAN" + (k + 1)).SelectedItem = speeds[k];
+            ui.Get<ComboBox>("cbbSpeedCAN1").SelectedItem = "250"; // the others start on 500
+            ui.Get<ComboBox>("cbbSpeedCAN4").SelectedItem = "1000";
+            ui.Get<ComboBox>("cbbSpeedCAN5").SelectedItem = "125";
             ui.Set("txtBxWakeUpSource", "0102030405A6");
             ui.Set("txtBxSleepTimeout", "30");
             ui.Set("txtBxLEDKoef", "200");
