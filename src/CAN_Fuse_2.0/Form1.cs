@@ -897,7 +897,7 @@ namespace Test
                 for (int i = part; (i + 24 <= part + partLength) && (i + 24 <= count); i += 24) // хвост части - заполнитель
                 {
                     List<byte> record = half.GetRange(i, 24);
-                    if (record.Exists(b => b != 0xFF)) // пустая запись
+                    if (record.Exists(b => b != 0xFF)) // запись из одних 0xFF пуста
                         records.Add(record);
                 }
             }

@@ -26,8 +26,8 @@ namespace TSMaster
 
     public static class TsMasterApi
     {
-        public const int IDX_ERR_LIB_NOT_INITIALIZED = 14;
-        public const int IDX_ERR_NOT_CONNECTED = 28;
+        private const int ErrorNotInitialized = 1;
+        private const int ErrorNotConnected = 2;
 
         private static readonly object sync = new object();
         private static readonly Queue<TLIBCAN> rxFifo = new Queue<TLIBCAN>();
@@ -47,7 +47,7 @@ namespace TSMaster
         public static int tsapp_configure_baudrate_can(APP_CHANNEL channel, float kbps, bool listenOnly, bool terminationResistor)
         {
             lock (sync)
-                return initialized ? 0 : IDX_ERR_LIB_NOT_INITIALIZED;
+                return initialized ? 0 : ErrorNotInitialized;
         }
 
         public static int tsapp_connect()
@@ -55,7 +55,7 @@ namespace TSMaster
             lock (sync)
             {
                 if (!initialized)
-                    return IDX_ERR_LIB_NOT_INITIALIZED;
+                    return ErrorNotInitialized;
                 connected = true;
                 return 0;
             }
@@ -85,7 +85,7 @@ namespace TSMaster
             lock (sync)
             {
                 if (!connected)
-                    return IDX_ERR_NOT_CONNECTED;
+                    return ErrorNotConnected;
                 foreach (byte[] frame in Gateway.Receive(msg.FIdentifier, msg.FData))
                     rxFifo.Enqueue(new TLIBCAN(APP_CHANNEL.CHN1, Gateway.ResponseId, false, true, false, 8, frame));
                 return 0;
