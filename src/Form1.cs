@@ -225,8 +225,11 @@ namespace Test
             List<byte> firmware = new List<byte>();
             UInt32[] addresses = image.Keys.Where(a => a >= start && a < end).ToArray();
             if (addresses.Length > 0)
-                for (UInt32 a = start; a <= addresses.Max(); a++)
+            {
+                UInt32 last = addresses.Max();
+                for (UInt32 a = start; a <= last; a++)
                     firmware.Add(image.ContainsKey(a) ? image[a] : (byte)0xFF);
+            }
             return firmware;
         }
 
