@@ -474,6 +474,7 @@ namespace Test
             this.label49.Name = "label49";
             this.label49.Size = new System.Drawing.Size(40, 13);
             this.label49.Text = "CAN1";
+            this.cbbSpeedCAN1.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbbSpeedCAN1.Location = new System.Drawing.Point(55, 42);
             this.cbbSpeedCAN1.Name = "cbbSpeedCAN1";
             this.cbbSpeedCAN1.Size = new System.Drawing.Size(80, 21);
@@ -487,6 +488,7 @@ namespace Test
             this.label50.Name = "label50";
             this.label50.Size = new System.Drawing.Size(40, 13);
             this.label50.Text = "CAN2";
+            this.cbbSpeedCAN2.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbbSpeedCAN2.Location = new System.Drawing.Point(200, 42);
             this.cbbSpeedCAN2.Name = "cbbSpeedCAN2";
             this.cbbSpeedCAN2.Size = new System.Drawing.Size(80, 21);
@@ -500,6 +502,7 @@ namespace Test
             this.label51.Name = "label51";
             this.label51.Size = new System.Drawing.Size(40, 13);
             this.label51.Text = "CAN3";
+            this.cbbSpeedCAN3.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbbSpeedCAN3.Location = new System.Drawing.Point(55, 69);
             this.cbbSpeedCAN3.Name = "cbbSpeedCAN3";
             this.cbbSpeedCAN3.Size = new System.Drawing.Size(80, 21);
@@ -513,6 +516,7 @@ namespace Test
             this.label52.Name = "label52";
             this.label52.Size = new System.Drawing.Size(40, 13);
             this.label52.Text = "CAN4";
+            this.cbbSpeedCAN4.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbbSpeedCAN4.Location = new System.Drawing.Point(200, 69);
             this.cbbSpeedCAN4.Name = "cbbSpeedCAN4";
             this.cbbSpeedCAN4.Size = new System.Drawing.Size(80, 21);
@@ -526,6 +530,7 @@ namespace Test
             this.label53.Name = "label53";
             this.label53.Size = new System.Drawing.Size(40, 13);
             this.label53.Text = "CAN5";
+            this.cbbSpeedCAN5.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbbSpeedCAN5.Location = new System.Drawing.Point(55, 96);
             this.cbbSpeedCAN5.Name = "cbbSpeedCAN5";
             this.cbbSpeedCAN5.Size = new System.Drawing.Size(80, 21);
@@ -539,6 +544,7 @@ namespace Test
             this.label54.Name = "label54";
             this.label54.Size = new System.Drawing.Size(40, 13);
             this.label54.Text = "CAN6";
+            this.cbbSpeedCAN6.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbbSpeedCAN6.Location = new System.Drawing.Point(200, 96);
             this.cbbSpeedCAN6.Name = "cbbSpeedCAN6";
             this.cbbSpeedCAN6.Size = new System.Drawing.Size(80, 21);
