@@ -20,20 +20,20 @@ namespace Test
             public static byte[] ToByteArray(String HexString, Int32 startSymbol)
             {
                 var NumberChars = HexString.Length;
-                byte[] bytes = new byte[NumberChars / 2];
+                byte[] bytes = new byte[(NumberChars - startSymbol) / 2];
                 int i = startSymbol;
 
                 while (i < NumberChars)
 
                     try
                     {
-                        bytes[i / 2] = Convert.ToByte(HexString.Substring(i, 2), 16);
+                        bytes[(i - startSymbol) / 2] = Convert.ToByte(HexString.Substring(i, 2), 16);
                         i = i + 2;
                     }
                     catch
                     {
                         i = i + 1;
-                        bytes[i / 2] = Convert.ToByte(HexString.Substring(i, 2), 16);
+                        bytes[(i - startSymbol) / 2] = Convert.ToByte(HexString.Substring(i, 2), 16);
                         i = i + 2;
                     }
                 return bytes;

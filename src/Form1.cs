@@ -63,20 +63,41 @@ namespace Test
 
         private void btnLoadWakeUpSrc_Click(object sender, EventArgs e)
         {
-            List<byte> list = new List<byte>(HexStringConverter.ToByteArray(txtBxWakeUpSource.Text, 0));
-            SendLess4kBToCan(list, 0x2E, 259);
+            try
+            {
+                List<byte> list = new List<byte>(HexStringConverter.ToByteArray(txtBxWakeUpSource.Text, 0));
+                SendLess4kBToCan(list, 0x2E, 259);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void btnLoadSleepTime_Click(object sender, EventArgs e)
         {
-            byte[] arr = new byte[] { 0x2E, 0x01, 0x04, Convert.ToByte(txtBxSleepTimeout.Text, 10) };
-            sendMsg(arr);
+            try
+            {
+                byte[] arr = new byte[] { 0x2E, 0x01, 0x04, Convert.ToByte(txtBxSleepTimeout.Text, 10) };
+                sendMsg(arr);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void btnLoadLEDbrght_Click(object sender, EventArgs e)
         {
-            byte[] arr = new byte[] { 0x2E, 0x01, 0x05, Convert.ToByte(txtBxLEDKoef.Text, 10) };
-            sendMsg(arr);
+            try
+            {
+                byte[] arr = new byte[] { 0x2E, 0x01, 0x05, Convert.ToByte(txtBxLEDKoef.Text, 10) };
+                sendMsg(arr);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void btnLoadAllParams_Click(object sender, EventArgs e)
@@ -274,8 +295,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61832);
@@ -316,8 +336,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61833);
@@ -358,8 +377,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61840);
@@ -400,8 +418,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61846);
@@ -442,8 +459,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61847);
@@ -484,8 +500,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61848);
@@ -526,8 +541,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61849);
@@ -568,8 +582,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61853);
@@ -610,8 +623,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61856);
@@ -653,8 +665,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61857);
@@ -694,8 +705,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61834);
@@ -736,8 +746,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61835);
@@ -778,8 +787,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61836);
@@ -820,8 +828,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61841);
@@ -862,8 +869,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61842);
@@ -905,8 +911,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61843);
@@ -947,8 +952,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61844);
@@ -989,8 +993,7 @@ namespace Test
                 List<byte> buf = new List<byte>();
                 buf.AddRange(vec);
                 buf.AddRange(buff);
-                if (sendMsg(buf.ToArray()) != null)
-                    SuccessOperation = true;
+                SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
                 SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61845);

@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -78,6 +80,28 @@ public class EcuTests
             ui.Press("btnECURead_2");
             Assert.Equal(new[] { "NRC 0x31 requestOutOfRange" }, ui.Boxes);
             Assert.Equal("", ui.Get<TextBox>("txtbxVINDID").Text);
+        }
+    }
+
+    [Fact]
+    public void SilentGatewayTimesOutAmidOtherTrafficAndAFailedWriteIsNotDone()
+    {
+        using (FormDriver ui = new FormDriver())
+        {
+            ui.Click("btnInit");
+            ui.Set("txtbxVINDID", "AB");
+            ui.Click("btnECUwrite_2");
+            Assert.Equal(new[] { "Operation done!" }, ui.Boxes);
+
+            TSMaster.Gateway.Silent = true;
+            TSMaster.TsMasterApi.OtherNodeSendsUntil = DateTime.Now.AddSeconds(30);
+            Stopwatch watch = Stopwatch.StartNew();
+            ui.Click("btnECUwrite_2"); // a single frame
+            ui.Set("txtbxVINDID", "WDB9634031L12345");
+            ui.Click("btnECUwrite_2"); // a first frame, waiting for the flow control
+            ui.Press("btnECURead_2");
+            Assert.True(watch.ElapsedMilliseconds < 15000);
+            Assert.Equal(new[] { "Operation done!", "CGW not answered", "CGW not answered", "Передача данных завершена" }, ui.Boxes);
         }
     }
 }

@@ -25,6 +25,8 @@ public sealed class FormDriver : IDisposable
     public FormDriver(string state = null)
     {
         Environment.SetEnvironmentVariable("CGW_STATE", state);
+        TSMaster.Gateway.Silent = false;
+        TSMaster.TsMasterApi.OtherNodeSendsUntil = DateTime.MinValue;
         Form.Show();
         answerer.Tick += Answer;
         answerer.Start();

@@ -75,7 +75,7 @@ public class JournalTests
     }
 
     [Fact]
-    public void StopEndsAReadInProgress()
+    public void StopEndsAReadInProgressAndASilentGatewayTimesOut()
     {
         // 8000 bytes of records: the read goes on waiting for a last part that never comes
         using (FormDriver ui = new FormDriver(FormDriver.StateFile("1101 " + FormDriver.Hex(Enumerable.Repeat((byte)0xFF, 8000)))))
@@ -87,6 +87,11 @@ public class JournalTests
             ui.WaitFor(() => false, 1500);
             Assert.Empty(ui.Boxes);
             Assert.Empty(ui.Items("listBlackBox"));
+
+            TSMaster.Gateway.Silent = true;
+            TSMaster.TsMasterApi.OtherNodeSendsUntil = DateTime.Now.AddSeconds(30);
+            ui.Click("btnReadJournal");
+            Assert.True(ui.WaitFor(() => ui.Boxes.Contains("CGW not answered")));
         }
     }
 }

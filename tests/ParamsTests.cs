@@ -32,6 +32,28 @@ public class ParamsTests
     }
 
     [Fact]
+    public void AValueThatDoesNotConvertIsShownAndTheOthersAreLoaded()
+    {
+        using (FormDriver ui = new FormDriver(FormDriver.StateFile("0103 0A0B0C0D0E0F", "0105 64")))
+        {
+            ui.Click("btnInit");
+            ui.Set("txtBxWakeUpSource", "0102030");
+            ui.Set("txtBxLEDKoef", "300");
+            ui.Set("txtBxSleepTimeout", "30");
+            ui.Click("btnLoadAllParams");
+            ui.Click("btnParamsRead");
+            Assert.True(ui.LogHas("Wake Up src 0A 0B 0C 0D 0E 0F"));
+            Assert.True(ui.LogHas("Time idle 1E Fled 64 LIN_master 00 Self-Diag 00"));
+            Assert.Equal(2, ui.Boxes.Count);
+
+            ui.Set("txtBxTrigSPN0", "");
+            ui.Click("btnBBTriggersLoad");
+            Assert.Equal(3, ui.Boxes.Count);
+            Assert.DoesNotContain("Operation done!", ui.Boxes);
+        }
+    }
+
+    [Fact]
     public void ReadTableListsItsRowsAndMd5()
     {
         byte[] table = Enumerable.Range(0, 3016).Select(i => (byte)(i * 7)).ToArray();

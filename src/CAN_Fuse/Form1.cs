@@ -477,15 +477,12 @@ namespace Test
                         }
                     }
                 }
-                else
+                Thread.Sleep(5);
+                iTimeout++;
+                if (iTimeout == 100)
                 {
-                    Thread.Sleep(5);
-                    iTimeout++;
-                    if (iTimeout == 100)
-                    {
-                        MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        return false;
-                    }
+                    MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return false;
                 }
             } // while(!ReceiveComplete)
             iTimeout = 0;
@@ -575,15 +572,12 @@ namespace Test
 
                     }
                 }
-                else
+                Thread.Sleep(5);
+                iTimeout++;
+                if (iTimeout == 500)
                 {
-                    Thread.Sleep(5);
-                    iTimeout++;
-                    if (iTimeout == 500)
-                    {
-                        MessageBox.Show("Передача данных завершена", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                        return null;
-                    }
+                    MessageBox.Show("Передача данных завершена", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return null;
                 }
 
             }
@@ -659,11 +653,8 @@ namespace Test
                         }
                     }
                 }
-                else
-                {
-                    Thread.Sleep(5);
-                    iTimeout++;
-                }
+                Thread.Sleep(5);
+                iTimeout++;
             }
             MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return null;
@@ -697,11 +688,8 @@ namespace Test
                         }
                     }
                 }
-                else
-                {
-                    Thread.Sleep(5);
-                    iTimeout++;
-                }
+                Thread.Sleep(5);
+                iTimeout++;
             }
             MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;

@@ -127,17 +127,14 @@ namespace Test
                             }
                         }
                     }
-                    else
+                    Thread.Sleep(5);
+                    if (!chbxManual.Checked)
                     {
-                        Thread.Sleep(5);
-                        if (!chbxManual.Checked)
+                        cnt++;
+                        if (cnt == 100)
                         {
-                            cnt++;
-                            if (cnt == 100)
-                            {
-                                MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                                return;
-                            }
+                            MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            return;
                         }
                     }
                 }
@@ -175,21 +172,18 @@ namespace Test
                                         }
                                     }
                                 }
-                                else
+                                Thread.Sleep(50);
+                                if (!chbxManual.Checked)
                                 {
-                                    Thread.Sleep(50);
-                                    if (!chbxManual.Checked)
+                                    cnt++;
+                                    if (cnt == 100)
                                     {
-                                        cnt++;
-                                        if (cnt == 100)
-                                        {
-                                            MessageBox.Show("Нет подтверждения от шлюза!", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                                            Firmware.DownloadingFirmware = false;
-                                            m_burnThread = null;
-                                            Thread.CurrentThread.Abort();
-                                            Thread.CurrentThread.Join();
-                                            return;
-                                        }
+                                        MessageBox.Show("Нет подтверждения от шлюза!", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                        Firmware.DownloadingFirmware = false;
+                                        m_burnThread = null;
+                                        Thread.CurrentThread.Abort();
+                                        Thread.CurrentThread.Join();
+                                        return;
                                     }
                                 }
 
@@ -324,6 +318,15 @@ namespace Test
                     printMsgs.Add(String.Format("md5 Tx {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", TxBuffer.FData[0], TxBuffer.FData[1], TxBuffer.FData[2], TxBuffer.FData[3], TxBuffer.FData[4], TxBuffer.FData[5], TxBuffer.FData[6], TxBuffer.FData[7]));
                     Thread.Sleep(1);
 
+                    // ждем flow affirmative
+                    if (!flowAffirmative())
+                    {
+                        Firmware.DownloadingFirmware = false;
+                        m_burnThread = null;
+                        Thread.CurrentThread.Abort();
+                        Thread.CurrentThread.Join();
+                    }
+
                     TxBuffer.FData[0] = 0x21;
                     for (int i = 1; i < 8; i++)
                         TxBuffer.FData[i] = MD5[i + 2];
@@ -369,24 +372,21 @@ namespace Test
                                 }
                             }
                         }
-                        else
+                        Thread.Sleep(50);
+                        if (!chbxManual.Checked)
                         {
-                            Thread.Sleep(50);
-                            if (!chbxManual.Checked)
+                            cnt++;
+                            if (cnt == 100)
                             {
-                                cnt++;
-                                if (cnt == 100)
-                                {
-                                    MessageBox.Show("Нет подтверждения от шлюза!", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                                    Firmware.DownloadingFirmware = false;
-                                    m_burnThread = null;
-                                    Thread.CurrentThread.Abort();
-                                    Thread.CurrentThread.Join();
-                                    return;
-                                }
+                                MessageBox.Show("Нет подтверждения от шлюза!", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                Firmware.DownloadingFirmware = false;
+                                m_burnThread = null;
+                                Thread.CurrentThread.Abort();
+                                Thread.CurrentThread.Join();
+                                return;
                             }
-
                         }
+
                     }
                 }
 
@@ -403,72 +403,79 @@ namespace Test
 
         private void btnBBTriggersLoad_Click(object sender, EventArgs e)
         {
-            TextBox txtBx;
-            List<byte> list = new List<byte>();
-            byte Bb = 0x00;
-            if (chkBxBBEnablleCh1.Checked)
-                Bb |= 0x01;
-            if (chkBxBBEnablleCh2.Checked)
-                Bb |= 0x02;
-            if (chkBxBBEnablleCh3.Checked)
-                Bb |= 0x04;
-            if (chkBxBBEnablleCh4.Checked)
-                Bb |= 0x08;
-            if (chkBxBBEnablleCh5.Checked)
-                Bb |= 0x10;
-            if (chkBxBBEnablleCh6.Checked)
-                Bb |= 0x20;
-            list.Add(Bb);
-            for (Int32 i = 0; i < 30; i++) // 30 триггеров из SPN
+            try
             {
-                txtBx =  (TextBox)Controls.Find("txtBxTrigChannel" + i.ToString(), true)[0];
-                list.Add(Convert.ToByte(txtBx.Text, 10));
-                txtBx =  (TextBox)Controls.Find("txtBxTrigSA" + i.ToString(), true)[0];
-                list.Add(Convert.ToByte(txtBx.Text, 16));
-                txtBx =  (TextBox)Controls.Find("txtBxTrigSPN" + i.ToString(), true)[0];
-                UInt32 dublword = Convert.ToUInt32(txtBx.Text);
-                list.Add((byte)(dublword >> 24));
-                list.Add((byte)(dublword >> 16));
-                list.Add((byte)(dublword >> 8));
-                list.Add((byte)(dublword));
+                TextBox txtBx;
+                List<byte> list = new List<byte>();
+                byte Bb = 0x00;
+                if (chkBxBBEnablleCh1.Checked)
+                    Bb |= 0x01;
+                if (chkBxBBEnablleCh2.Checked)
+                    Bb |= 0x02;
+                if (chkBxBBEnablleCh3.Checked)
+                    Bb |= 0x04;
+                if (chkBxBBEnablleCh4.Checked)
+                    Bb |= 0x08;
+                if (chkBxBBEnablleCh5.Checked)
+                    Bb |= 0x10;
+                if (chkBxBBEnablleCh6.Checked)
+                    Bb |= 0x20;
+                list.Add(Bb);
+                for (Int32 i = 0; i < 30; i++) // 30 триггеров из SPN
+                {
+                    txtBx =  (TextBox)Controls.Find("txtBxTrigChannel" + i.ToString(), true)[0];
+                    list.Add(Convert.ToByte(txtBx.Text, 10));
+                    txtBx =  (TextBox)Controls.Find("txtBxTrigSA" + i.ToString(), true)[0];
+                    list.Add(Convert.ToByte(txtBx.Text, 16));
+                    txtBx =  (TextBox)Controls.Find("txtBxTrigSPN" + i.ToString(), true)[0];
+                    UInt32 dublword = Convert.ToUInt32(txtBx.Text);
+                    list.Add((byte)(dublword >> 24));
+                    list.Add((byte)(dublword >> 16));
+                    list.Add((byte)(dublword >> 8));
+                    list.Add((byte)(dublword));
+                }
+                // заполняем сообщения по ID
+                for (Int32 i = 30; i < 40; i++) // триггеры по ID
+                {
+                    txtBx =  (TextBox)Controls.Find("txtBxTrigChannel" + i.ToString(), true)[0];
+                    list.Add(Convert.ToByte(txtBx.Text, 10));
+                    txtBx =  (TextBox)Controls.Find("txtBxIDTrig" + i.ToString(), true)[0];
+                    UInt32 dublword = Convert.ToUInt32(txtBx.Text, 16);
+                    list.Add((byte)(dublword >> 24));
+                    list.Add((byte)(dublword >> 16));
+                    list.Add((byte)(dublword >> 8));
+                    list.Add((byte)(dublword));
+                    txtBx =  (TextBox)Controls.Find("txtBxLengthTrig" + i.ToString(), true)[0];
+                    list.Add(Convert.ToByte(txtBx.Text, 10));
+                    txtBx =  (TextBox)Controls.Find("txtBxShiftTrig" + i.ToString(), true)[0];
+                    list.Add(Convert.ToByte(txtBx.Text, 10));
+                    txtBx =  (TextBox)Controls.Find("txtBxMeasureTrig" + i.ToString(), true)[0];
+                    dublword = Convert.ToUInt32(txtBx.Text, 16);
+                    list.Add((byte)(dublword >> 24));
+                    list.Add((byte)(dublword >> 16));
+                    list.Add((byte)(dublword >> 8));
+                    list.Add((byte)(dublword));
+                    ComboBox cmbBx =  (ComboBox)Controls.Find("cbbTrig" + i.ToString(), true)[0];
+                    if (cmbBx.Text == "<=")
+                    {
+                        list.Add((byte)(0x00));
+                    }
+                    if (cmbBx.Text == "==")
+                    {
+                        list.Add((byte)(0x01));
+                    }
+                    if (cmbBx.Text == ">=")
+                    {
+                        list.Add((byte)(0x02));
+                    }
+                }
+                if (SendLess4kBToCan(list, 0x2e, 258))
+                    MessageBox.Show("Operation done!");
             }
-            // заполняем сообщения по ID
-            for (Int32 i = 30; i < 40; i++) // триггеры по ID
+            catch (Exception ex)
             {
-                txtBx =  (TextBox)Controls.Find("txtBxTrigChannel" + i.ToString(), true)[0];
-                list.Add(Convert.ToByte(txtBx.Text, 10));
-                txtBx =  (TextBox)Controls.Find("txtBxIDTrig" + i.ToString(), true)[0];
-                UInt32 dublword = Convert.ToUInt32(txtBx.Text, 16);
-                list.Add((byte)(dublword >> 24));
-                list.Add((byte)(dublword >> 16));
-                list.Add((byte)(dublword >> 8));
-                list.Add((byte)(dublword));
-                txtBx =  (TextBox)Controls.Find("txtBxLengthTrig" + i.ToString(), true)[0];
-                list.Add(Convert.ToByte(txtBx.Text, 10));
-                txtBx =  (TextBox)Controls.Find("txtBxShiftTrig" + i.ToString(), true)[0];
-                list.Add(Convert.ToByte(txtBx.Text, 10));
-                txtBx =  (TextBox)Controls.Find("txtBxMeasureTrig" + i.ToString(), true)[0];
-                dublword = Convert.ToUInt32(txtBx.Text, 16);
-                list.Add((byte)(dublword >> 24));
-                list.Add((byte)(dublword >> 16));
-                list.Add((byte)(dublword >> 8));
-                list.Add((byte)(dublword));
-                ComboBox cmbBx =  (ComboBox)Controls.Find("cbbTrig" + i.ToString(), true)[0];
-                if (cmbBx.Text == "<=")
-                {
-                    list.Add((byte)(0x00));
-                }
-                if (cmbBx.Text == "==")
-                {
-                    list.Add((byte)(0x01));
-                }
-                if (cmbBx.Text == ">=")
-                {
-                    list.Add((byte)(0x02));
-                }
+                MessageBox.Show(ex.Message, "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            if (SendLess4kBToCan(list, 0x2e, 258))
-                MessageBox.Show("Operation done!");
         }
 
 
@@ -647,15 +654,12 @@ namespace Test
                         }
                     }
                 }
-                else
+                Thread.Sleep(5);
+                cnt++;
+                if (cnt == 100)
                 {
-                    Thread.Sleep(5);
-                    cnt++;
-                    if (cnt == 100)
-                    {
-                        MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        return;
-                    }
+                    MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
                 }
             }
 
@@ -731,7 +735,7 @@ namespace Test
                             return;
                         }
 
-                        if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] > 0x0f) && (RxBuffer[i].FData[2] == 0x22) && (RxBuffer[i].FData[3] == 0x11) && (RxBuffer[i].FData[4] == 0x01))
+                        if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] > 0x0f) && (RxBuffer[i].FData[2] == 0x62) && (RxBuffer[i].FData[3] == 0x11) && (RxBuffer[i].FData[4] == 0x01))
                         {
                             // ответ пришел
                             DataLength = (((UInt32)(RxBuffer[i].FData[0] & 0x0f) << 8) | (byte)RxBuffer[i].FData[1]);
@@ -774,15 +778,12 @@ namespace Test
                         }
                     }
                 }
-                else
+                Thread.Sleep(5);
+                cnt++;
+                if (cnt == 100)
                 {
-                    Thread.Sleep(5);
-                    cnt++;
-                    if (cnt == 100)
-                    {
-                        MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        return;
-                    }
+                    MessageBox.Show("CGW not answered", "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
                 }
             }
             #endregion запрос записей

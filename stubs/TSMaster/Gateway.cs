@@ -14,6 +14,7 @@ namespace TSMaster
     {
         public const int RequestId = 0x18DA21F1;
         public const int ResponseId = 0x18DAF121;
+        public static bool Silent; // for tests: the gateway is off the bus and answers nothing
 
         private static readonly Dictionary<int, byte[]> dids = new Dictionary<int, byte[]>();
         private static readonly Dictionary<uint, List<byte>> images = new Dictionary<uint, List<byte>>();
@@ -53,7 +54,7 @@ namespace TSMaster
         internal static List<byte[]> Receive(int id, byte[] data)
         {
             List<byte[]> frames = new List<byte[]>();
-            if (id != RequestId)
+            if (id != RequestId || Silent)
                 return frames;
             lock (dids)
                 switch (data[0] >> 4)
@@ -131,7 +132,7 @@ namespace TSMaster
                     if (did == 0x1100)
                         return Parts(value, 2048, 0x62, 0x11, 0x00);
                     if (did == 0x1101)
-                        return Parts(value, value.Length == 2000 ? 1000 : value.Length == 20480 ? 2048 : 2040, 0x22, 0x11, 0x01);
+                        return Parts(value, value.Length == 2000 ? 1000 : value.Length == 20480 ? 2048 : 2040, 0x62, 0x11, 0x01);
                     return Parts(value, value.Length, 0x62, req[1], req[2]);
                 case 0x31: // routine control
                     if (did == 0x0400)

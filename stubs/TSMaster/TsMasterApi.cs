@@ -1,9 +1,11 @@
 // Stand-in for TOSUN's TSMaster .NET API (namespace TSMaster), which no registry serves, and for the USB CAN
 // adapter behind it: only the members that CAN_Fuse calls. Transmitted frames go to the gateway stand-in
-// (Gateway.cs), whose answers wait in the receive FIFO. Thread-safe: the form, the burn and the journal
-// threads call it at once.
+// (Gateway.cs), whose answers wait in the receive FIFO. A consecutive frame sent while the gateway's flow control
+// still waits there, not yet read, is lost: the gateway is not ready for it. Thread-safe: the form, the burn and
+// the journal threads call it at once.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace TSMaster
 {
@@ -33,6 +35,7 @@ namespace TSMaster
         private static readonly Queue<TLIBCAN> rxFifo = new Queue<TLIBCAN>();
         private static bool initialized;
         private static bool connected;
+        public static DateTime OtherNodeSendsUntil; // for tests: till then another node on the bus sends a frame before each read
 
         public static int initialize_lib_tsmaster(string appName)
         {
@@ -86,6 +89,8 @@ namespace TSMaster
             {
                 if (!connected)
                     return ErrorNotConnected;
+                if (msg.FData[0] >> 4 == 2 && rxFifo.Any(f => f.FData[0] == 0x30))
+                    return 0;
                 foreach (byte[] frame in Gateway.Receive(msg.FIdentifier, msg.FData))
                     rxFifo.Enqueue(new TLIBCAN(APP_CHANNEL.CHN1, Gateway.ResponseId, false, true, false, 8, frame));
                 return 0;
@@ -97,6 +102,8 @@ namespace TSMaster
             lock (sync)
             {
                 int count = 0;
+                if (DateTime.Now < OtherNodeSendsUntil)
+                    rxFifo.Enqueue(new TLIBCAN(APP_CHANNEL.CHN1, 0x18FEF100, false, true, false, 8, new byte[8]));
                 while (count < size && rxFifo.Count > 0)
                     buffer[count++] = rxFifo.Dequeue();
                 return count;
