@@ -4,10 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading; 
 using System.Windows.Forms;
-using Test;
-using static System.Net.Mime.MediaTypeNames;
 using static TSMaster.TsMasterApi;
-using static System.Runtime.CompilerServices.RuntimeHelpers;
 using TSMaster;
 
 namespace Test

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection.Emit;
 using System.Threading;
 using System.Windows.Forms;
 using TSMaster;
-using static System.Net.WebRequestMethods;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;
 
 namespace Test
 {

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using System.Threading;
-using System.Timers;
 
 namespace Test
 {
