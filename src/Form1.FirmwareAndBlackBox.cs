@@ -29,7 +29,7 @@ namespace Test
                 Int32 DataLengthCount = 0;
                 byte blockIndex = 1;
                 byte programmingIndex = 1;
-                rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
+                rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                 List<byte> byteBuffer = new List<byte>();
                 byte[] MD5 = new byte[16];
                 Firmware.DownloadingFirmware = true;
@@ -106,7 +106,7 @@ namespace Test
                 // ждем положительный ответ
                 while (!frame_1)
                 {
-                    rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
+                    rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                     // проверка наличия сообщений в очереди
                     if (rxLen > 0)
                     {
@@ -148,7 +148,7 @@ namespace Test
                         {
                             while (!frame_1)
                             {
-                                rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
+                                rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                                 if (rxLen > 0)
                                 {
                                     for (int i = 0; i < rxLen; i++)
@@ -347,7 +347,7 @@ namespace Test
                     frame_1 = false;
                     while (!frame_1)
                     {
-                        rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
+                        rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                         // проверка наличия сообщений в очереди
                         if (rxLen > 0)
                         {
@@ -580,7 +580,7 @@ namespace Test
             JournalRecord.Clear();
             #region запрос топ/бот списка
 
-            rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
+            rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
             TxBuffer.FData[0] = 0x03; //length 3 byte
             TxBuffer.FData[1] = 0x22;
             TxBuffer.FData[2] = 0x11;
@@ -600,7 +600,7 @@ namespace Test
                     break;
                 if (stopReadBB)
                     return;
-                rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
+                rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                 // проверка наличия сообщений в очереди
                 if (rxLen > 0)
                 {
@@ -684,7 +684,7 @@ namespace Test
             #endregion запрос топ/бот списка
 
             #region запрос записей
-            rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
+            rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
             TxBuffer.FData[0] = 0x03; //length 3 byte
             TxBuffer.FData[1] = 0x22;
             TxBuffer.FData[2] = 0x11;
@@ -720,7 +720,7 @@ namespace Test
                 }
                 if (stopReadBB)
                     return;
-                rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, 0);
+                rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                 // проверка наличия сообщений в очереди
                 if (rxLen > 0)
                 {
