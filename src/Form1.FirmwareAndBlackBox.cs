@@ -466,7 +466,7 @@ namespace Test
                         list.Add((byte)(0x02));
                     }
                 }
-                if (SendLess4kBToCan(list, 0x2e, 258))
+                if (SendLess4kBToCan(list, 0x2e, 0x0102))
                     MessageBox.Show("Operation done!");
             }
             catch (Exception ex)
@@ -485,7 +485,7 @@ namespace Test
             listTriggers.Items.Clear();
             string msg;
             bool exit = true;
-            Byte[] Data = readingDataFromCGW(258);
+            Byte[] Data = readingDataFromCGW(0x0102);
             if (Data != null)
             {
                 for (Int32 i = 0; i < 16; i++)

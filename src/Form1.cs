@@ -57,7 +57,7 @@ namespace Test
             list.Add((byte)cbbSpeedCAN4.SelectedIndex);
             list.Add((byte)cbbSpeedCAN5.SelectedIndex);
             list.Add((byte)cbbSpeedCAN6.SelectedIndex);
-            SendLess4kBToCan(list, 0x2E, 256);
+            SendLess4kBToCan(list, 0x2E, 0x0100);
         }
 
         private void btnLoadWakeUpSrc_Click(object sender, EventArgs e)
@@ -65,7 +65,7 @@ namespace Test
             try
             {
                 List<byte> list = new List<byte>(HexStringConverter.ToByteArray(txtBxWakeUpSource.Text, 0));
-                SendLess4kBToCan(list, 0x2E, 259);
+                SendLess4kBToCan(list, 0x2E, 0x0103);
             }
             catch (Exception ex)
             {
@@ -139,7 +139,7 @@ namespace Test
         {
             String msg;
 
-            byte[] arr = readingDataFromCGW(257);
+            byte[] arr = readingDataFromCGW(0x0101);
 
             if (arr == null)
                 return;
@@ -162,14 +162,14 @@ namespace Test
 
         private void btnParamsRead_Click(object sender, EventArgs e)
         {
-            byte[] arr = readingDataFromCGW(256);
+            byte[] arr = readingDataFromCGW(0x0100);
 
             if (arr == null)
                 return;
 
             printMsgs.Add(string.Format("Speeds {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", arr[0], arr[1], arr[2], arr[3], arr[4], arr[5]));
 
-            arr = readingDataFromCGW(259);
+            arr = readingDataFromCGW(0x0103);
             if (arr == null)
                 return;
             printMsgs.Add(string.Format("Wake Up src {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", arr[0], arr[1], arr[2], arr[3], arr[4], arr[5]));
@@ -297,7 +297,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61832);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF188);
 
             if (SuccessOperation)
             {
@@ -315,7 +315,7 @@ namespace Test
         {
             try
             {
-                txtbxVMECUSNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61832));
+                txtbxVMECUSNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF188));
             }
             catch { }
         }
@@ -338,7 +338,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61833);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF189);
 
             if (SuccessOperation)
             {
@@ -356,7 +356,7 @@ namespace Test
         {
             try
             {
-                txtbxVMECUSVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61833));
+                txtbxVMECUSVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF189));
             }
             catch { }
         }
@@ -379,7 +379,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61840);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF190);
 
             if (SuccessOperation)
             {
@@ -397,7 +397,7 @@ namespace Test
         {
             try
             {
-                txtbxVINDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61840));
+                txtbxVINDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF190));
             }
             catch { }
         }
@@ -420,7 +420,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61846);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF196);
 
             if (SuccessOperation)
             {
@@ -438,7 +438,7 @@ namespace Test
         {
             try
             {
-                txtbxEROTANDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61846));
+                txtbxEROTANDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF196));
             }
             catch { }
         }
@@ -461,7 +461,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61847);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF197);
 
             if (SuccessOperation)
             {
@@ -479,7 +479,7 @@ namespace Test
         {
             try
             {
-                txtbxSNOETDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61847));
+                txtbxSNOETDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF197));
             }
             catch { }
         }
@@ -502,7 +502,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61848);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF198);
 
             if (SuccessOperation)
             {
@@ -520,7 +520,7 @@ namespace Test
         {
             try
             {
-                txtbxRSCOTSNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61848));
+                txtbxRSCOTSNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF198));
             }
             catch { }
         }
@@ -543,7 +543,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61849);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF199);
 
             if (SuccessOperation)
             {
@@ -561,7 +561,7 @@ namespace Test
         {
             try
             {
-                txtbxPDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61849));
+                txtbxPDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF199));
             }
             catch { }
         }
@@ -584,7 +584,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61853);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF19D);
 
             if (SuccessOperation)
             {
@@ -602,7 +602,7 @@ namespace Test
         {
             try
             {
-                txtbxEIDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61853));
+                txtbxEIDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF19D));
             }
             catch { }
         }
@@ -625,7 +625,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61856);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF1A0);
 
             if (SuccessOperation)
             {
@@ -643,7 +643,7 @@ namespace Test
         {
             try
             {
-                txtbxVMECUSCNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61856));
+                txtbxVMECUSCNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF1A0));
             }
             catch { }
         }
@@ -667,7 +667,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61857);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF1A1);
 
             if (SuccessOperation)
             {
@@ -684,7 +684,7 @@ namespace Test
         {
             try
             {
-                txtbxVMECUSCVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61857));
+                txtbxVMECUSCVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF1A1));
             }
             catch { }
         }
@@ -707,7 +707,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61834);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF18A);
 
             if (SuccessOperation)
             {
@@ -725,7 +725,7 @@ namespace Test
         {
             try
             {
-                txtbxSSIDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61834));
+                txtbxSSIDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF18A));
             }
             catch { }
         }
@@ -748,7 +748,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61835);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF18B);
 
             if (SuccessOperation)
             {
@@ -766,7 +766,7 @@ namespace Test
         {
             try
             {
-                txtbxECUMDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61835));
+                txtbxECUMDDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF18B));
             }
             catch { }
         }
@@ -789,7 +789,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61836);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF18C);
 
             if (SuccessOperation)
             {
@@ -807,7 +807,7 @@ namespace Test
         {
             try
             {
-                txtbxECUSNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61836));
+                txtbxECUSNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF18C));
             }
             catch { }
         }
@@ -830,7 +830,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61841);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF191);
 
             if (SuccessOperation)
             {
@@ -848,7 +848,7 @@ namespace Test
         {
             try
             {
-                txtbxVMECUHNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61841));
+                txtbxVMECUHNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF191));
             }
             catch { }
         }
@@ -871,7 +871,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61842);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF192);
 
             if (SuccessOperation)
             {
@@ -890,7 +890,7 @@ namespace Test
         {
             try
             {
-                txtbxSSECUHWNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61842));
+                txtbxSSECUHWNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF192));
             }
             catch { }
             }
@@ -913,7 +913,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61843);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF193);
 
             if (SuccessOperation)
             {
@@ -931,7 +931,7 @@ namespace Test
         {
             try
             {
-                txtbxSSECUHWVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61843));
+                txtbxSSECUHWVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF193));
             }
             catch { }
         }
@@ -954,7 +954,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61844);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF194);
 
             if (SuccessOperation)
             {
@@ -972,7 +972,7 @@ namespace Test
         {
             try
             {
-                txtbxSSECUSWNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61844));
+                txtbxSSECUSWNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF194));
             }
             catch { }
         }
@@ -995,7 +995,7 @@ namespace Test
                 SuccessOperation = sendMsg(buf.ToArray()) != null;
             }
             else
-                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 61845);
+                SuccessOperation = SendLess4kBToCan(buff, 0x2E, 0xF195);
 
             if (SuccessOperation)
             {
@@ -1013,7 +1013,7 @@ namespace Test
         {
             try
             {
-                txtbxSSECUSWVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(61845));
+                txtbxSSECUSWVNDID.Text = Encoding.ASCII.GetString(readingDataFromCGW(0xF195));
             }
             catch { }
         }
