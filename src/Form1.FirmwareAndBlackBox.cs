@@ -455,15 +455,15 @@ namespace Test
                     ComboBox cmbBx =  (ComboBox)Controls.Find("cbbTrig" + i.ToString(), true)[0];
                     if (cmbBx.Text == "<=")
                     {
-                        list.Add((byte)(0x00));
+                        list.Add(0x00);
                     }
                     if (cmbBx.Text == "==")
                     {
-                        list.Add((byte)(0x01));
+                        list.Add(0x01);
                     }
                     if (cmbBx.Text == ">=")
                     {
-                        list.Add((byte)(0x02));
+                        list.Add(0x02);
                     }
                 }
                 if (SendLess4kBToCan(list, 0x2e, 0x0102))
@@ -616,7 +616,7 @@ namespace Test
                         if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] == 0x18) && (RxBuffer[i].FData[1] == 0x03))
                         {
                             // ответ пришел
-                            DataLength = ((UInt32)(RxBuffer[i].FData[0] & 0x0f) << 8 | (byte)RxBuffer[i].FData[1]);
+                            DataLength = ((UInt32)(RxBuffer[i].FData[0] & 0x0f) << 8 | RxBuffer[i].FData[1]);
                             byteBuffer.Add(RxBuffer[i].FData[5]);
                             byteBuffer.Add(RxBuffer[i].FData[6]);
                             byteBuffer.Add(RxBuffer[i].FData[7]);
@@ -668,8 +668,8 @@ namespace Test
             for (int i = 0; i < 8192; i += 4)
             {
                 UInt32 wordCountBit = (UInt32)((byteBuffer[i + 3] << 24) | (byteBuffer[i + 2] << 16) | (byteBuffer[i + 1] << 8) | byteBuffer[i]);
-                list.previuos = (UInt32)(wordCountBit & 0x00003FFF);
-                list.next = (UInt32)(wordCountBit & 0x0FFFC000) >> 14;
+                list.previuos = wordCountBit & 0x00003FFF;
+                list.next = (wordCountBit & 0x0FFFC000) >> 14;
                 list.freeze_flag = (Byte)((wordCountBit & 0x10000000) >> 28);
                 list.freeze_start = (Byte)((wordCountBit & 0x20000000) >> 29);
                 list.freeze_end = (Byte)((wordCountBit & 0x40000000) >> 30);
@@ -735,7 +735,7 @@ namespace Test
                         if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] > 0x0f) && (RxBuffer[i].FData[2] == 0x62) && (RxBuffer[i].FData[3] == 0x11) && (RxBuffer[i].FData[4] == 0x01))
                         {
                             // ответ пришел
-                            DataLength = (((UInt32)(RxBuffer[i].FData[0] & 0x0f) << 8) | (byte)RxBuffer[i].FData[1]);
+                            DataLength = (((UInt32)(RxBuffer[i].FData[0] & 0x0f) << 8) | RxBuffer[i].FData[1]);
                             if (DataLength == 2043)
                                 subFunc = 0;
                             if (DataLength == 1003)

@@ -283,8 +283,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x88 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxVMECUSNDID.Text.Length];
-            charValues = txtbxVMECUSNDID.Text.ToCharArray();
+            char[] charValues = txtbxVMECUSNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -324,8 +323,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x89 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxVMECUSVNDID.Text.Length];
-            charValues = txtbxVMECUSVNDID.Text.ToCharArray();
+            char[] charValues = txtbxVMECUSVNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -365,8 +363,7 @@ namespace Test
         { 
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x90 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxVINDID.Text.Length];
-            charValues = txtbxVINDID.Text.ToCharArray();
+            char[] charValues = txtbxVINDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -406,8 +403,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x96 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxEROTANDID.Text.Length];
-            charValues = txtbxEROTANDID.Text.ToCharArray();
+            char[] charValues = txtbxEROTANDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -447,8 +443,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x97 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxSNOETDID.Text.Length];
-            charValues = txtbxSNOETDID.Text.ToCharArray();
+            char[] charValues = txtbxSNOETDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -488,8 +483,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x98 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxRSCOTSNDID.Text.Length];
-            charValues = txtbxRSCOTSNDID.Text.ToCharArray();
+            char[] charValues = txtbxRSCOTSNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -529,8 +523,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x99 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxPDDID.Text.Length];
-            charValues = txtbxPDDID.Text.ToCharArray();
+            char[] charValues = txtbxPDDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -570,8 +563,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x9d };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxEIDDID.Text.Length];
-            charValues = txtbxEIDDID.Text.ToCharArray();
+            char[] charValues = txtbxEIDDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -611,8 +603,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0xa0 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxVMECUSCNDID.Text.Length];
-            charValues = txtbxVMECUSCNDID.Text.ToCharArray();
+            char[] charValues = txtbxVMECUSCNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -653,8 +644,7 @@ namespace Test
 
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0xa1 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxVMECUSCVNDID.Text.Length];
-            charValues = txtbxVMECUSCVNDID.Text.ToCharArray();
+            char[] charValues = txtbxVMECUSCVNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -693,8 +683,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x8a };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxSSIDDID.Text.Length];
-            charValues = txtbxSSIDDID.Text.ToCharArray();
+            char[] charValues = txtbxSSIDDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -734,8 +723,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x8b };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxECUMDDID.Text.Length];
-            charValues = txtbxECUMDDID.Text.ToCharArray();
+            char[] charValues = txtbxECUMDDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -775,8 +763,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x8c };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxECUSNDID.Text.Length];
-            charValues = txtbxECUSNDID.Text.ToCharArray();
+            char[] charValues = txtbxECUSNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -816,8 +803,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x91 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxVMECUHNDID.Text.Length];
-            charValues = txtbxVMECUHNDID.Text.ToCharArray();
+            char[] charValues = txtbxVMECUHNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -857,8 +843,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x92 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxSSECUHWNDID.Text.Length];
-            charValues = txtbxSSECUHWNDID.Text.ToCharArray();
+            char[] charValues = txtbxSSECUHWNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -899,8 +884,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x93 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxSSECUHWVNDID.Text.Length];
-            charValues = txtbxSSECUHWVNDID.Text.ToCharArray();
+            char[] charValues = txtbxSSECUHWVNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -940,8 +924,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x94 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxSSECUSWNDID.Text.Length];
-            charValues = txtbxSSECUSWNDID.Text.ToCharArray();
+            char[] charValues = txtbxSSECUSWNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
@@ -981,8 +964,7 @@ namespace Test
         {
             byte[] vec = new byte[3] { 0x2e, 0xf1, 0x95 };
             List<byte> buff = new List<byte>();
-            char[] charValues = new char[txtbxSSECUSWVNDID.Text.Length];
-            charValues = txtbxSSECUSWVNDID.Text.ToCharArray();
+            char[] charValues = txtbxSSECUSWVNDID.Text.ToCharArray();
             foreach (char item in charValues)
             {
                 buff.Add(Convert.ToByte(item));
