@@ -23,8 +23,8 @@ namespace Test
             UInt16 ECUsCount = 0;
             while (ECUsCount < 2) // перепрошивка от "снизу вверх"
             {
-                int subFunc = 0;
-                bool frame_1 = false;
+                int bytesSent = 0;
+                bool answerReceived = false;
                 UInt32 addrFirmware = Firmware.firmwareStartAddress;
                 Int32 DataLengthCount = 0;
                 byte blockIndex = 1;
@@ -104,7 +104,7 @@ namespace Test
                 }
                 Thread.Sleep(5);
                 // ждем положительный ответ
-                while (!frame_1)
+                while (!answerReceived)
                 {
                     rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                     // проверка наличия сообщений в очереди
@@ -115,7 +115,7 @@ namespace Test
                             printMsgs.Add(String.Format("   Rx {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", RxBuffer[i].FData[0], RxBuffer[i].FData[1], RxBuffer[i].FData[2], RxBuffer[i].FData[3], RxBuffer[i].FData[4], RxBuffer[i].FData[5], RxBuffer[i].FData[6], RxBuffer[i].FData[7]));
                             if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] < 0x08) && (RxBuffer[i].FData[1] == 0x74))
                             {
-                                frame_1 = true;
+                                answerReceived = true;
                             }
                             if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] < 0x08) && (RxBuffer[i].FData[1] == 0x7f))
                             {
@@ -136,7 +136,7 @@ namespace Test
                     }
                 }
                 // ответ получен
-                frame_1 = false;
+                answerReceived = false;
                 cnt = 0;
                 DataLengthCount = 0; // техническая переменная, будет нужна для отправки прошивки
 
@@ -146,7 +146,7 @@ namespace Test
                     {
                         if (responseOK) // блок отправлен, ждем подтверждение
                         {
-                            while (!frame_1)
+                            while (!answerReceived)
                             {
                                 rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                                 if (rxLen > 0)
@@ -156,7 +156,7 @@ namespace Test
                                         printMsgs.Add(String.Format("   Rx {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", RxBuffer[i].FData[0], RxBuffer[i].FData[1], RxBuffer[i].FData[2], RxBuffer[i].FData[3], RxBuffer[i].FData[4], RxBuffer[i].FData[5], RxBuffer[i].FData[6], RxBuffer[i].FData[7]));
                                         if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] < 0x08) && (RxBuffer[i].FData[1] == 0x76) && (RxBuffer[i].FData[2] == blockIndex)) // Положительный ответ 0x76 и номер блока 0x
                                         {
-                                            frame_1 = true;
+                                            answerReceived = true;
                                         }
                                         if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] < 0x08) && (RxBuffer[i].FData[1] == 0x7f)) // Ошибка 0x7f
                                         {
@@ -186,14 +186,14 @@ namespace Test
 
                             }
 
-                            frame_1 = false;
+                            answerReceived = false;
                             cnt = 0;
                             blockIndex++;
                             responseOK = false;
 
                         }
 
-                        if (subFunc < byteBuffer.Count)
+                        if (bytesSent < byteBuffer.Count)
                         {
                             programmingIndex = 1; //сбрасываем счетчик сегментов
                                                   //отправляем первую часть
@@ -204,10 +204,10 @@ namespace Test
                             TxBuffer.FData[3] = blockIndex;
                             for (int i = 4; i < 8; i++)
                             {
-                                if (subFunc < byteBuffer.Count)
+                                if (bytesSent < byteBuffer.Count)
                                 {
-                                    TxBuffer.FData[i] = byteBuffer[subFunc];
-                                    subFunc++;
+                                    TxBuffer.FData[i] = byteBuffer[bytesSent];
+                                    bytesSent++;
                                 }
                             }
 
@@ -251,10 +251,10 @@ namespace Test
                         {
                             if (DataLengthCount > 0)
                             {
-                                if (subFunc < byteBuffer.Count)
+                                if (bytesSent < byteBuffer.Count)
                                 {
-                                    TxBuffer.FData[i] = byteBuffer[subFunc];
-                                    subFunc++;
+                                    TxBuffer.FData[i] = byteBuffer[bytesSent];
+                                    bytesSent++;
                                 }
                                 DataLengthCount--;
                             }
@@ -296,7 +296,7 @@ namespace Test
                 Thread.Sleep(10);
 
                 // дособираем и отправляем MD5 сумму
-                if (subFunc == byteBuffer.Count)
+                if (bytesSent == byteBuffer.Count)
                 {
                     DataLengthCount = 0x13;
                     TxBuffer.FData[0] = (byte)((DataLengthCount >> 8) | 0x10); // first frame
@@ -344,8 +344,8 @@ namespace Test
                     }
 
                     printMsgs.Add(String.Format("md5 Tx {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", TxBuffer.FData[0], TxBuffer.FData[1], TxBuffer.FData[2], TxBuffer.FData[3], TxBuffer.FData[4], TxBuffer.FData[5], TxBuffer.FData[6], TxBuffer.FData[7]));
-                    frame_1 = false;
-                    while (!frame_1)
+                    answerReceived = false;
+                    while (!answerReceived)
                     {
                         rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                         // проверка наличия сообщений в очереди
@@ -356,7 +356,7 @@ namespace Test
                                 printMsgs.Add(String.Format("   Rx {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", RxBuffer[i].FData[0], RxBuffer[i].FData[1], RxBuffer[i].FData[2], RxBuffer[i].FData[3], RxBuffer[i].FData[4], RxBuffer[i].FData[5], RxBuffer[i].FData[6], RxBuffer[i].FData[7]));
                                 if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] < 0x08) && (RxBuffer[i].FData[1] == 0x71) && (RxBuffer[i].FData[2] == 0xFF))
                                 {
-                                    frame_1 = true;
+                                    answerReceived = true;
                                 }
                                 if ((RxBuffer[i].FIdentifier == Receive_ID) && (RxBuffer[i].FData[0] < 0x08) && (RxBuffer[i].FData[1] == 0x7f))
                                 {
@@ -568,10 +568,10 @@ namespace Test
             TLIBCAN TxBuffer = new TLIBCAN(APP_CHANNEL.APP_CAN1, Sender_ID, true, true, false, 8, Data);
             bool responseOK = false;
 
-            byte subFunc = 0;
+            byte recordsFormat = 0;
 
             List<byte> byteBuffer = new List<byte>();
-            List<byte> splitListBufferBot = new List<byte>();
+            List<byte> splitListBuffer = new List<byte>();
 
             UInt32 DataLength = 0;
 
@@ -700,21 +700,21 @@ namespace Test
             //7 байтный запрос на получение с шлюза splitListBuffer
             while (!responseOK)
             {
-                if (subFunc == 0)
+                if (recordsFormat == 0)
                 {
-                    if (splitListBufferBot.Count == 0x1fe0)
+                    if (splitListBuffer.Count == 0x1fe0)
                         break;
                 }
                 else
                 {
-                    if (subFunc == 1)
+                    if (recordsFormat == 1)
                     {
-                        if (splitListBufferBot.Count == 0x7D0)
+                        if (splitListBuffer.Count == 0x7D0)
                             break;
                     }
                     else
                     {
-                        if (splitListBufferBot.Count == 0x5000)
+                        if (splitListBuffer.Count == 0x5000)
                             break;
                     }
                 }
@@ -737,14 +737,14 @@ namespace Test
                             // ответ пришел
                             DataLength = (((UInt32)(RxBuffer[i].FData[0] & 0x0f) << 8) | RxBuffer[i].FData[1]);
                             if (DataLength == 2043)
-                                subFunc = 0;
+                                recordsFormat = 0;
                             if (DataLength == 1003)
-                                subFunc = 1;
+                                recordsFormat = 1;
                             if (DataLength == 2051)
-                                subFunc = 2;
-                            splitListBufferBot.Add(RxBuffer[i].FData[5]);
-                            splitListBufferBot.Add(RxBuffer[i].FData[6]);
-                            splitListBufferBot.Add(RxBuffer[i].FData[7]);
+                                recordsFormat = 2;
+                            splitListBuffer.Add(RxBuffer[i].FData[5]);
+                            splitListBuffer.Add(RxBuffer[i].FData[6]);
+                            splitListBuffer.Add(RxBuffer[i].FData[7]);
                             DataLength -= 6;
 
                             //высылаем flow 
@@ -767,7 +767,7 @@ namespace Test
                                 {
                                     if (DataLength > 0)
                                     {
-                                        splitListBufferBot.Add(RxBuffer[i].FData[j]);
+                                        splitListBuffer.Add(RxBuffer[i].FData[j]);
                                         DataLength--;
                                     }
                                 }
@@ -788,9 +788,9 @@ namespace Test
             List<List<byte>> BotList = new List<List<byte>>();
             List<List<byte>> TopList = new List<List<byte>>();
 
-            int cntd = splitListBufferBot.Count / 2;
-            BotList.AddRange(JournalRecordsSorting(splitListBufferBot, cntd, subFunc));
-            TopList.AddRange(JournalRecordsSorting(splitListBufferBot, cntd, subFunc));
+            int halfCount = splitListBuffer.Count / 2;
+            BotList.AddRange(JournalRecordsSorting(splitListBuffer, halfCount, recordsFormat));
+            TopList.AddRange(JournalRecordsSorting(splitListBuffer, halfCount, recordsFormat));
 
             String msg = "";
             if (chBxDebug.Checked)
@@ -799,9 +799,9 @@ namespace Test
                 foreach (var item in BotList)
                 {
                     msg = "";
-                    foreach (var bytere in item)
+                    foreach (var recordByte in item)
                     {
-                        msg += string.Format("{0:X2} ", bytere);
+                        msg += string.Format("{0:X2} ", recordByte);
                     }
                     listBlackBox.Items.Add(msg);
                     listBlackBox.SelectedIndex = listBlackBox.Items.Count - 1;
@@ -814,9 +814,9 @@ namespace Test
                 foreach (var item in TopList)
                 {
                     msg = "";
-                    foreach (var bytere in item)
+                    foreach (var recordByte in item)
                     {
-                        msg += string.Format("{0:X2} ", bytere);
+                        msg += string.Format("{0:X2} ", recordByte);
                     }
                     listBlackBox.Items.Add(msg);
                     listBlackBox.SelectedIndex = listBlackBox.Items.Count - 1;
@@ -878,16 +878,16 @@ namespace Test
             #endregion анализ и вывод
         }
 
-        private List<List<byte>> JournalRecordsSorting(List<byte> buffer, int count, byte subFunc)
+        private List<List<byte>> JournalRecordsSorting(List<byte> buffer, int count, byte recordsFormat)
         {
             List<List<byte>> records = new List<List<byte>>();
             List<byte> half = buffer.GetRange(0, count);
             buffer.RemoveRange(0, count);
 
-            int partLength = 2040; // записи приходят частями: 2040 байт (subFunc 0), 1000 (1), 2048 (2)
-            if (subFunc == 1)
+            int partLength = 2040; // записи приходят частями: 2040 байт (recordsFormat 0), 1000 (1), 2048 (2)
+            if (recordsFormat == 1)
                 partLength = 1000;
-            if (subFunc == 2)
+            if (recordsFormat == 2)
                 partLength = 2048;
 
             for (int part = 0; part < count; part += partLength)
