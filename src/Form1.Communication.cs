@@ -376,7 +376,7 @@ namespace Test
             hasRx = tsfifo_receive_can_message_list(ref CanBuffer, 100, APP_CHANNEL.CHN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
             bytes2Send = buffer.Count + 3;
 
-            TxMessage.FData[0] = (byte)(16 | (bytes2Send >> 8));
+            TxMessage.FData[0] = (byte)(0x10 | (bytes2Send >> 8));
             TxMessage.FData[1] = (byte)(bytes2Send);
             TxMessage.FData[2] = SID;
             TxMessage.FData[3] = (byte)(DID >> 8);
@@ -443,7 +443,7 @@ namespace Test
                           TxMessage.FData[0], TxMessage.FData[1], TxMessage.FData[2], TxMessage.FData[3],
                           TxMessage.FData[4], TxMessage.FData[5], TxMessage.FData[6], TxMessage.FData[7]));
 
-                System.Threading.Thread.Sleep(1);
+                Thread.Sleep(1);
 
                 if (0 != tsapp_transmit_can_async(ref TxMessage))
                 {

@@ -31,7 +31,7 @@ namespace Test
                 byte programmingIndex = 1;
                 rxLen = TsMasterApi.tsfifo_receive_can_message_list(ref RxBuffer, 100, APP_CHANNEL.APP_CAN1, READ_TX_RX_DEF.ONLY_RX_MESSAGES);
                 List<byte> byteBuffer = new List<byte>();
-                byte[] MD5 = new byte[16];
+                byte[] MD5;
                 Firmware.DownloadingFirmware = true;
                 if (ECUsCount == 0)
                 {
